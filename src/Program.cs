@@ -58,9 +58,12 @@ internal static class Program {
         public IntPtr PrinterName;
         public IntPtr MachineName;
         public IntPtr UserName;
-        public IntPtr Document;
+        // Tekstovi se kopiraju pri čitanju, jer Red oslobađa bafer u kome stoje.
+        [MarshalAs(UnmanagedType.LPWStr)]
+        public string Document;
         public IntPtr Datatype;
-        public IntPtr StatusText;
+        [MarshalAs(UnmanagedType.LPWStr)]
+        public string StatusText;
         public int Status;
         public int Priority;
         public int Position;
@@ -292,9 +295,19 @@ internal static class Program {
         return stotiInca * 0.254;
     }
 
+    // Pod Mono-om ime koje CUPS ne zna baca NullReferenceException; ime je tada
+    // već upisano, pa IsValid daje false.
+    private static PrinterSettings Izaberi(PrinterSettings ps, string ime) {
+        try {
+            ps.PrinterName = ime;
+        } catch (NullReferenceException) {
+        }
+        return ps;
+    }
+
     // Podaci o štampaču: stanje, ICM profil, boja, papiri i rezolucije.
     private static string Stampac(string ime) {
-        var ps = new PrinterSettings { PrinterName = ime };
+        var ps = Izaberi(new PrinterSettings(), ime);
         if (!ps.IsValid) {
             return Greska("Štampač „" + ime + "“ nije pronađen u Windows-u.");
         }
@@ -416,7 +429,7 @@ internal static class Program {
         double mmw = BrojIz(a, "mmw", 0), mmh = BrojIz(a, "mmh", 0);
         using (var slika = Image.FromFile(fajl))
         using (var doc = new PrintDocument()) {
-            doc.PrinterSettings.PrinterName = ime;
+            Izaberi(doc.PrinterSettings, ime);
             if (!doc.PrinterSettings.IsValid) {
                 return Greska("Štampač „" + ime + "“ nije pronađen u Windows-u.");
             }
@@ -496,9 +509,9 @@ internal static class Program {
                 }
                 prvi = false;
                 sb.Append("{\"id\":").Append(j.JobId)
-                    .Append(",\"naziv\":").Append(Tekst(Marshal.PtrToStringUni(j.Document) ?? string.Empty))
+                    .Append(",\"naziv\":").Append(Tekst(j.Document ?? string.Empty))
                     .Append(",\"stanje\":").Append(j.Status)
-                    .Append(",\"opis\":").Append(Tekst(j.StatusText == IntPtr.Zero ? null : Marshal.PtrToStringUni(j.StatusText)))
+                    .Append(",\"opis\":").Append(Tekst(j.StatusText))
                     .Append(",\"strana\":").Append(j.PagesPrinted)
                     .Append(",\"ukupno\":").Append(j.TotalPages)
                     .Append('}');
@@ -521,7 +534,7 @@ internal static class Program {
             int uklonjeno = 0;
             foreach (JobInfo1 j in Red(pr)) {
                 // Brišu se poslovi čiji naziv počinje zadatim tekstom.
-                string naziv = Marshal.PtrToStringUni(j.Document) ?? string.Empty;
+                string naziv = j.Document ?? string.Empty;
                 // This is an ordinal, case-sensitive prefix match. Each job is deleted
                 // independently, and only successful deletions are counted.
                 if (naziv.StartsWith(pocetak, StringComparison.Ordinal) &&
