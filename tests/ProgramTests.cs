@@ -62,10 +62,6 @@ public class ProgramTests : IDisposable {
         return int.Parse(Regex.Match(Sh("echo posao | lp -d Foto -t '" + naziv + "'"), @"Foto-(\d+)").Groups[1].Value);
     }
 
-    private static string[] Nazivi() {
-        return Pokreni("red", "--stampac", "Foto").json.GetProperty("dokumenti").EnumerateArray().Select(d => Tekst(d, "naziv")).ToArray();
-    }
-
     private static string Slika() {
         string fajl = Path.Combine(Path.GetTempPath(), "stampa-test.png");
         File.WriteAllBytes(fajl, Convert.FromBase64String(Png));
@@ -151,7 +147,8 @@ public class ProgramTests : IDisposable {
         var r = Pokreni("otkazi", "--stampac", "Foto", "--naziv", "Svadba");
         Assert.Equal(0, r.kod);
         Assert.Equal(1, r.json.GetProperty("uklonjeno").GetInt32());
-        Assert.Equal(new[] { "svadba 2", "Rođendan" }, Nazivi());
+        var ostali = Pokreni("red", "--stampac", "Foto").json.GetProperty("dokumenti").EnumerateArray().Select(d => Tekst(d, "naziv"));
+        Assert.Equal(new[] { "svadba 2", "Rođendan" }, ostali);
         Greska("Nije naveden posao.", "otkazi", "--stampac", "Foto");
     }
 
