@@ -337,18 +337,18 @@ internal static class Program {
         sb.Append(",\"papir\":").Append(Tekst(aktivan.PaperName));
         sb.Append(",\"papiri\":[");
         bool prvi = true;
-        foreach (PaperSize ps0 in ps.PaperSizes) {
+        foreach (PaperSize papir in ps.PaperSizes) {
             // Preskaču se papiri bez dimenzija (npr. prilagodljiva stavka).
-            if (ps0.Width <= 0 || ps0.Height <= 0) {
+            if (papir.Width <= 0 || papir.Height <= 0) {
                 continue;
             }
             if (!prvi) {
                 sb.Append(',');
             }
             prvi = false;
-            sb.Append("{\"ime\":").Append(Tekst(ps0.PaperName))
-                .Append(",\"w\":").Append(Broj(Mm(ps0.Width)))
-                .Append(",\"h\":").Append(Broj(Mm(ps0.Height)))
+            sb.Append("{\"ime\":").Append(Tekst(papir.PaperName))
+                .Append(",\"w\":").Append(Broj(Mm(papir.Width)))
+                .Append(",\"h\":").Append(Broj(Mm(papir.Height)))
                 .Append('}');
         }
         sb.Append("],\"rezolucije\":[");
