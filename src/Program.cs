@@ -320,9 +320,9 @@ internal static class Program {
                 // The size is in characters and GetICMProfile may update it. The builder's
                 // capacity must stay equal to the starting value.
                 int n = 520;
-                var ime1 = new StringBuilder(n);
-                if (GetICMProfile(dc, ref n, ime1)) {
-                    profil = ime1.ToString();
+                var putanjaProfila = new StringBuilder(n);
+                if (GetICMProfile(dc, ref n, putanjaProfila)) {
+                    profil = putanjaProfila.ToString();
                 }
             } finally {
                 DeleteDC(dc);
