@@ -19,7 +19,5 @@ sed '/^\*ColorDevice:/a *cupsICCProfile RGB../sRGB: "/usr/share/color/icc/ghosts
     /usr/share/ppd/cups-pdf/CUPS-PDF_opt.ppd > "$ppd"
 lpadmin -p Foto -v cups-pdf:/ -P "$ppd" -E
 rm -f "$ppd"
-cupsenable Foto
-cupsaccept Foto
 lpadmin -d Foto
 gcc -shared -fPIC -O2 -Wno-deprecated-declarations -o libwinspool.so winspool.c -lcups
